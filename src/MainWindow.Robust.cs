@@ -76,7 +76,7 @@ public partial class MainWindow
         var deviceInfo = Stack();
         var deviceHeader = new WrapPanel();
         deviceHeader.Children.Add(Txt("设备连接", 13, "#24343B"));
-        var devTutorial = Btn("开启开发者模式", DeveloperMode, false); devTutorial.FontSize = 11; devTutorial.MinHeight = 28; devTutorial.Padding = new Thickness(8, 4, 8, 4); devTutorial.Margin = new Thickness(10, -4, 0, 0);
+        var devTutorial = Btn("开启开发者模式", EnableDeveloperModeAsync, false); devTutorial.FontSize = 11; devTutorial.MinHeight = 28; devTutorial.Padding = new Thickness(8, 4, 8, 4); devTutorial.Margin = new Thickness(10, -4, 0, 0);
         deviceHeader.Children.Add(devTutorial);
         deviceInfo.Children.Add(deviceHeader);
         deviceStatus.Text = "请通过 USB 连接 iPhone，解锁并确认信任"; deviceStatus.FontSize = 11; deviceStatus.Foreground = Brush("#829086"); deviceStatus.Margin = new Thickness(0, 5, 0, 0);
@@ -84,7 +84,7 @@ public partial class MainWindow
         var deviceControls = new WrapPanel { VerticalAlignment = VerticalAlignment.Center };
         deviceBox.Width = 180; deviceBox.Margin = new Thickness(0, 0, 10, 0);
         deviceControls.Children.Add(deviceBox); deviceControls.Children.Add(Btn("刷新", RefreshDevices, false));
-        connectControl = Btn("连接设备", async () => await Connect(), true);
+        connectControl = Btn("连接设备", ToggleConnectionAsync, true);
         deviceControls.Children.Add(connectControl);
         deviceControls.Children.Add(Btn("恢复定位", async () => {
             await Call("restore", null);
@@ -144,7 +144,7 @@ public partial class MainWindow
         { var currentAction = action; var taskButton = Btn(text, async () => { await Call("task_action", new { action = currentAction }); await Poll(); }, false); taskButton.IsEnabled = false; taskControls[action] = taskButton; taskRow.Children.Add(taskButton); }
         Row(panel).Children.Add(Btn("接管账号任务", async () => await Call("adopt", null), false));
         panel.Children.Add(Gap(10)); panel.Children.Add(Txt("路线管理", 14, "#24343B"));
-        var io = Row(panel); io.Children.Add(Btn("保存本机", SaveLocal, false)); io.Children.Add(Btn("保存云端", SaveCloud, false));
+        var io = Row(panel); io.Children.Add(Btn("保存本机", SaveLocal, false)); io.Children.Add(Btn("保存云端", SaveRoute, false));
         var io2 = Row(panel); io2.Children.Add(Btn("路线库", RouteLibrary, false)); io2.Children.Add(Btn("导入", ImportRoute, false)); io2.Children.Add(Btn("导出", ExportRoute, false));
         panel.Children.Add(Gap(10)); panel.Children.Add(Txt("坐标定位", 14, "#24343B"));
         lng = Field(panel, "经度", "116.397389"); lat = Field(panel, "纬度", "39.908722"); coordSystem = Choice(panel, "坐标类型", ["WGS84", "GCJ02", "BD09"]);

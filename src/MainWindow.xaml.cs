@@ -91,7 +91,7 @@ namespace Fendator
             r=await Call("developer_mode",new{serial=deviceId,allow_restart=true});
             MessageBox.Show(this,JsonExtensions.GetString(r,"message"),"开发者模式");
         }
-        async Task<int> HandleControlCommandAsync(string command,int clientPid)
+        internal async Task<int> InstanceCommand(string command,int clientPid)
         {
             // activate restores and shows the window and returns 0, even while closing.
             if(command=="activate"){if(WindowState==WindowState.Minimized)WindowState=WindowState.Normal;Show();Activate();return 0;}
@@ -140,7 +140,7 @@ namespace Fendator
                 // A missing price reads as zero here, so no order is made without a positive
                 // amount.
                 if(amountFen<=0)throw new InvalidOperationException("暂无法取得报价，请稍后重试");
-                if(!Confirm($"请核对订单与付款金额\n\n商品：{name}\n应付：¥{(decimal)amountFen/100:F2}\n支付方式：{PaymentName(channel)}\n\n请核对收银台金额，金额不一致时请取消。\n已有待支付订单请前往订单记录继续付款，避免重复下单。\n付款成功后，请在订单记录查看支付和到账状态。\n\n确认创建订单并打开收银台？"))return;
+                if(!Confirm($"请核对订单与付款金额\n\n商品：{name}\n应付：¥{(decimal)amountFen/100:F2}\n支付方式：{PayMethodLabel(channel).Value}\n\n请核对收银台金额，金额不一致时请取消。\n已有待支付订单请前往订单记录继续付款，避免重复下单。\n付款成功后，请在订单记录查看支付和到账状态。\n\n确认创建订单并打开收银台？"))return;
                 // The order carries the amount the user confirmed in the dialog.
                 order["expected_amount_fen"]=amountFen;
                 var url=await Call("purchase",new{body=order,channel});
