@@ -303,7 +303,7 @@ static class Program
         Directory.CreateDirectory(Path.GetDirectoryName(cashier)!);
         File.WriteAllText(cashier, $"<!doctype html><meta charset=\"utf-8\"><title>收银台（模拟）</title><h1>收银台（模拟服务）</h1><p>订单号：{id}</p><p>商品：{WebUtility.HtmlEncode(name)}</p><p>金额：¥{amount / 100m:F2}</p><p>支付方式：{WebUtility.HtmlEncode(channel)}</p><p>状态：待支付（模拟服务不收款，订单不会变为已支付）</p>");
         var url = new Uri(cashier).AbsoluteUri;
-        account["orders"]!.AsArray().Add(new JsonObject { ["id"] = id, ["name"] = name, ["amount_fen"] = amount, ["channel"] = channel, ["status"] = "待支付", ["pay_url"] = url });
+        account["orders"]!.AsArray().Add(new JsonObject { ["id"] = id, ["name"] = name, ["amount_fen"] = amount, ["status"] = "待支付", ["pay_url"] = url });
         Save("service.json", service);
         return url;
     }
