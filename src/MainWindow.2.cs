@@ -29,7 +29,7 @@ public partial class MainWindow : Window {
  /// The id is sent only for an existing cloud route, so the first save creates a new route and
  /// later saves reuse the returned route.id or top-level id.
  /// </summary>
- async Task SaveRoute(){var b=new Dictionary<string,object?>{["name"]=routeName.Text,["points"]=RoutePoints()};if(routeIsCloud&&routeId!="")b["id"]=routeId;var r=await Cloud("POST","/api/routes",b);routeId=r!=null?JsonExtensions.GetString(r["route"],"id",JsonExtensions.GetString(r,"id")):"";routeIsCloud=true;}
+ async Task SaveRoute(){var b=new Dictionary<string,object?>{["name"]=routeName.Text,["points"]=RoutePoints()};if(routeIsCloud&&routeId!="")b["id"]=routeId;var r=await Cloud("POST","/api/routes",b);if(r!=null){routeId=JsonExtensions.GetString(r["route"],"id",JsonExtensions.GetString(r,"id"));routeIsCloud=true;}}
  /// <summary>
  /// Exit is refused while a task runs, the device is connected, recovery is pending or a USB link
  /// is active. The engine is closed and the timer stopped before the uninstaller starts.
