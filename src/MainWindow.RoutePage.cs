@@ -66,18 +66,18 @@ public partial class MainWindow
     {
         // Three rows: the device card, the stat cards, and the map plus side panel, which fills
         // the rest.
-        var offline = new Grid();
-        offline.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        offline.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        offline.RowDefinitions.Add(new RowDefinition());
+        var layout = new Grid();
+        layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        layout.RowDefinitions.Add(new RowDefinition());
         var deviceBar = new Grid();
         deviceBar.ColumnDefinitions.Add(new ColumnDefinition());
         deviceBar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         var deviceInfo = Stack();
         var deviceHeader = new WrapPanel();
         deviceHeader.Children.Add(Txt("设备连接", 13, "#24343B"));
-        var devTutorial = Btn("开启开发者模式", EnableDeveloperModeAsync, false); devTutorial.FontSize = 11; devTutorial.MinHeight = 28; devTutorial.Padding = new Thickness(8, 4, 8, 4); devTutorial.Margin = new Thickness(10, -4, 0, 0);
-        deviceHeader.Children.Add(devTutorial);
+        var developerModeButton = Btn("开启开发者模式", EnableDeveloperModeAsync, false); developerModeButton.FontSize = 11; developerModeButton.MinHeight = 28; developerModeButton.Padding = new Thickness(8, 4, 8, 4); developerModeButton.Margin = new Thickness(10, -4, 0, 0);
+        deviceHeader.Children.Add(developerModeButton);
         deviceInfo.Children.Add(deviceHeader);
         deviceStatus.Text = "请通过 USB 连接 iPhone，解锁并确认信任"; deviceStatus.FontSize = 11; deviceStatus.Foreground = Brush("#829086"); deviceStatus.Margin = new Thickness(0, 5, 0, 0);
         deviceInfo.Children.Add(deviceStatus); deviceBar.Children.Add(deviceInfo);
@@ -91,7 +91,7 @@ public partial class MainWindow
             Status("恢复请求已处理，请保持连接并在手机地图确认实际位置", false);
         }, false));
         Grid.SetColumn(deviceControls, 1); deviceBar.Children.Add(deviceControls);
-        var deviceCard = Card(deviceBar, new Thickness(18, 12, 12, 6)); deviceCard.Margin = new Thickness(0, 0, 0, 16); offline.Children.Add(deviceCard);
+        var deviceCard = Card(deviceBar, new Thickness(18, 12, 12, 6)); deviceCard.Margin = new Thickness(0, 0, 0, 16); layout.Children.Add(deviceCard);
 
         var cards = new Grid { Margin = new Thickness(0, 0, 0, 16) }; for (var i = 0; i < 3; i++) cards.ColumnDefinitions.Add(new ColumnDefinition());
         // pointCount and distanceLabel are shared fields that UpdateRouteStats rewrites; the third
@@ -104,10 +104,10 @@ public partial class MainWindow
             // edge.
             var stat = Card(c, new Thickness(18, 12, 18, 12)); stat.Margin = new Thickness(0, 0, i < 2 ? 12 : 0, 0); Grid.SetColumn(stat, i); cards.Children.Add(stat);
         }
-        Grid.SetRow(cards, 1); offline.Children.Add(cards);
+        Grid.SetRow(cards, 1); layout.Children.Add(cards);
         // Runs once the labels exist so they show the current route at once.
         UpdateRouteStats();
-        var body = new Grid(); body.ColumnDefinitions.Add(new ColumnDefinition()); body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(300) }); Grid.SetRow(body, 2); offline.Children.Add(body);
+        var body = new Grid(); body.ColumnDefinitions.Add(new ColumnDefinition()); body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(300) }); Grid.SetRow(body, 2); layout.Children.Add(body);
         var mapStack = new Grid(); mapStack.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); mapStack.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); mapStack.RowDefinitions.Add(new RowDefinition()); mapStack.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         var searchBar = new Grid(); searchBar.ColumnDefinitions.Add(new ColumnDefinition()); searchBar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         search = new TextBox { Height = 42, ToolTip = "搜索地点、道路或地标", Margin = new Thickness(0, 0, 8, 10) };
@@ -165,10 +165,10 @@ public partial class MainWindow
         // Splits the panel by heading text: everything from "坐标定位" goes to the coordinates tab,
         // and everything from "应用内步频" goes to the cadence tab. ToArray takes a snapshot so
         // children can be removed during the loop. The headings must match these strings exactly.
-        var ui = Stack(); var add = Stack(); var section = 0; foreach (UIElement child in panel.Children.Cast<UIElement>().ToArray()) { if (child is TextBlock tb && tb.Text == "坐标定位") section = 1; if (child is TextBlock tb2 && tb2.Text == "应用内步频") section = 2; if (section > 0) { panel.Children.Remove(child); (section == 1 ? ui : add).Children.Add(child); } }
-        var tabs = new TabControl(); tabs.Items.Add(new TabItem { Header = "路线", Content = Scroll(panel) }); tabs.Items.Add(new TabItem { Header = "坐标", Content = Scroll(ui) }); tabs.Items.Add(new TabItem { Header = "步频", Content = Scroll(add) });
+        var coordinatePanel = Stack(); var cadencePanel = Stack(); var section = 0; foreach (UIElement child in panel.Children.Cast<UIElement>().ToArray()) { if (child is TextBlock tb && tb.Text == "坐标定位") section = 1; if (child is TextBlock tb2 && tb2.Text == "应用内步频") section = 2; if (section > 0) { panel.Children.Remove(child); (section == 1 ? coordinatePanel : cadencePanel).Children.Add(child); } }
+        var tabs = new TabControl(); tabs.Items.Add(new TabItem { Header = "路线", Content = Scroll(panel) }); tabs.Items.Add(new TabItem { Header = "坐标", Content = Scroll(coordinatePanel) }); tabs.Items.Add(new TabItem { Header = "步频", Content = Scroll(cadencePanel) });
         // The pad only writes joystickVector; the timer below reads it and does the sending.
-        var pad = new JoystickPad { HorizontalAlignment = HorizontalAlignment.Center }; pad.Changed += v => joystickVector = v; ui.Children.Add(pad); ui.Children.Add(Txt("开启自由定位后，拖动摇杆可持续移动；松手即停。", 11, "#8B9890"));
+        var pad = new JoystickPad { HorizontalAlignment = HorizontalAlignment.Center }; pad.Changed += v => joystickVector = v; coordinatePanel.Children.Add(pad); coordinatePanel.Children.Add(Txt("开启自由定位后，拖动摇杆可持续移动；松手即停。", 11, "#8B9890"));
         // A dead zone sends nothing unless |x|+|y| > .05; for example, (0.03, 0.01) sums to .04
         // and sends nothing. Failures are swallowed so one bad call does not escape the Tick
         // handler.
@@ -179,7 +179,7 @@ public partial class MainWindow
         var startAction = Stack(); startAction.Children.Add(start); startAction.Children.Add(taskRow); startAction.Children.Add(Txt("请先登录账号并连接设备，再开始模拟。", 10, "#8B9890"));
         var actionPanel = new Border { BorderBrush = Brush("#E6ECE7"), BorderThickness = new Thickness(0, 1, 0, 0), Padding = new Thickness(0, 14, 0, 0), Margin = new Thickness(0, 12, 0, 0), Child = startAction }; Grid.SetRow(actionPanel, 1); right.Children.Add(actionPanel);
         var sidePanel = Card(right, new Thickness(16)); Grid.SetColumn(sidePanel, 1); body.Children.Add(sidePanel);
-        return offline;
+        return layout;
     }
 
     async Task InitMap()
