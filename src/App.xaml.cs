@@ -41,11 +41,11 @@ public partial class App : Application
         if (!gate.IsOwner) { Shutdown(gate.Send(Args.Contains("--prepare-update") ? "prepare-update" : "activate")); return; }
         if (Args.Contains("--prepare-update"))
         {
-            var safe = true;
+            var recoveryPending = true;
             // A missing file gives false, but unreadable or malformed JSON leaves the initial
             // true, so the process exits with 20.
-            try { var path = Path.Combine(DataDir, "recovery.json"); safe = File.Exists(path) && JsonNode.Parse(File.ReadAllText(path))!.GetBool("pending"); } catch { }
-            Shutdown(safe || InstanceGate.AnotherExecutable() ? 20 : 0);
+            try { var path = Path.Combine(DataDir, "recovery.json"); recoveryPending = File.Exists(path) && JsonNode.Parse(File.ReadAllText(path))!.GetBool("pending"); } catch { }
+            Shutdown(recoveryPending || InstanceGate.AnotherExecutable() ? 20 : 0);
             return;
         }
         DispatcherUnhandledException += (s, a) => { MessageBox.Show(a.Exception.Message, "小拾快跑", MessageBoxButton.OK, MessageBoxImage.Warning); a.Handled = true; };

@@ -46,14 +46,14 @@ namespace Fendator
         private sealed class PlanCardContext
         {
             public JsonNode plan;
-            public MainWindow Window;
+            public MainWindow owner;
             /// <summary>
             /// Sends only plan_id, so Purchase takes the plan branch and reads the price from the
             /// config.
             /// </summary>
             internal async Task StartPurchase()
             {
-                await Window.Purchase(new{plan_id=JsonExtensions.GetString(plan,"id")});
+                await owner.Purchase(new{plan_id=JsonExtensions.GetString(plan,"id")});
             }
         }
         async Task Authenticate(bool register)
@@ -103,10 +103,10 @@ namespace Fendator
             // Any single condition keeps the app running: an active task, a connected device, a
             // pending recovery, an active USB link, or a client that is another executable.
             bool keepRunning=active|connected|recovery|usb|peer;
-            int si=Array.IndexOf(App.Args,"--self-check");
+            int selfCheck=Array.IndexOf(App.Args,"--self-check");
             // With --self-check, the next argument is a path prefix, and the flags are written to
             // "<prefix>.ipc.json".
-            if(si>=0)await File.WriteAllTextAsync(App.Args[si+1]+".ipc.json",JsonSerializer.Serialize(new{taskActive=active,connected,pendingRestore=recovery,link=usb,peer,busy=keepRunning}));
+            if(selfCheck>=0)await File.WriteAllTextAsync(App.Args[selfCheck+1]+".ipc.json",JsonSerializer.Serialize(new{taskActive=active,connected,pendingRestore=recovery,link=usb,peer,busy=keepRunning}));
             if(keepRunning)return 20;
             // closing is set first so later commands return 20. The timer stops before the engine
             // closes, and the map is disposed last.
