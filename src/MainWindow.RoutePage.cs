@@ -141,7 +141,7 @@ public partial class MainWindow
         // Stays disabled until ApplyState sees a logged-in user and a connected device.
         var start = Btn("开始模拟  →", Start, true); startControl = start; start.IsEnabled = false; start.HorizontalAlignment = HorizontalAlignment.Stretch; panel.Children.Add(start);
         var taskRow = Row(panel); foreach (var (text, action) in new[] { ("暂停", "pause"), ("继续", "resume"), ("结束", "stop") })
-        { var currentAction = action; var taskButton = Btn(text, async () => { await Call("task_action", new { action = currentAction }); await Poll(); }, false); taskButton.IsEnabled = false; taskControls[action] = taskButton; taskRow.Children.Add(taskButton); }
+        { var taskButton = Btn(text, async () => { await Call("task_action", new { action }); await Poll(); }, false); taskButton.IsEnabled = false; taskControls[action] = taskButton; taskRow.Children.Add(taskButton); }
         Row(panel).Children.Add(Btn("接管账号任务", async () => await Call("adopt", null), false));
         panel.Children.Add(Gap(10)); panel.Children.Add(Txt("路线管理", 14, "#24343B"));
         var io = Row(panel); io.Children.Add(Btn("保存本机", SaveLocal, false)); io.Children.Add(Btn("保存云端", SaveRoute, false));
@@ -152,7 +152,7 @@ public partial class MainWindow
         var nudge = new UniformGrid { Rows = 2, Columns = 3 };
         // dx moves east or west and dy moves north or south; the bottom row has no diagonals.
         foreach (var (text, dx, dy) in new[] { ("↖", -1, 1), ("↑", 0, 1), ("↗", 1, 1), ("←", -1, 0), ("↓", 0, -1), ("→", 1, 0) })
-            nudge.Children.Add(Btn(text, async () => { var p = await Coordinate(); var latitude = p[1]; var speedValue = Number(speed); p[0] += dx * speedValue / (111320 * Math.Max(.1, Math.Cos(latitude * Math.PI / 180))); p[1] += dy * speedValue / 111320; lng.Text = p[0].ToString("F9"); lat.Text = p[1].ToString("F9"); coordSystem.SelectedIndex = 0; await Call("move", new { point = p, teleport = false }); await MapCommand("focus", p); }, false));
+            nudge.Children.Add(Btn(text, async () => { var p = await Coordinate(); var speedValue = Number(speed); p[0] += dx * speedValue / (111320 * Math.Max(.1, Math.Cos(p[1] * Math.PI / 180))); p[1] += dy * speedValue / 111320; lng.Text = p[0].ToString("F9"); lat.Text = p[1].ToString("F9"); coordSystem.SelectedIndex = 0; await Call("move", new { point = p, teleport = false }); await MapCommand("focus", p); }, false));
         panel.Children.Add(nudge);
         panel.Children.Add(Gap(10)); panel.Children.Add(Txt("应用内步频", 14, "#24343B"));
         cadenceEnabled = Check(panel, "启用合成步频", false); spm = Field(panel, "步/分钟", "120"); wave = Field(panel, "波动幅度 · %", "2");
